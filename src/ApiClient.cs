@@ -26,7 +26,7 @@ namespace CymeLia
     {
         // One client for the whole program, so the windows can create an ApiClient per request
         // without opening a new connection pool each time.
-        private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+        private static readonly HttpClient Http = new();
         private readonly string _apiUrl;
         private readonly string _apiSecret;
 
