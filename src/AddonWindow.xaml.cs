@@ -135,7 +135,11 @@ namespace CymeLia
             {
                 StatusText.Text = $"操作失败: {addon.Name}";
                 StatusText.Foreground = new SolidColorBrush(Colors.Red);
-                cb!.IsChecked = !addon.IsEnabled;
+                // The failed toggle left addon.IsEnabled as it was: put the box back to it, with
+                // Tag cleared so this handler returns at once instead of toggling again.
+                cb!.Tag = null;
+                cb.IsChecked = addon.IsEnabled;
+                cb.Tag = addon;
                 Logger.Error($"插件操作失败: {addon.Name}");
             }
         }
