@@ -44,7 +44,7 @@ namespace CymeLia
                     IsChecked = addon.IsEnabled,
                     Tag = addon
                 };
-                var namePanel = new TextBlock
+                var nameText = new TextBlock
                 {
                     FontWeight = FontWeights.Bold,
                     FontSize = 14
@@ -65,9 +65,9 @@ namespace CymeLia
                             run.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FFE0C080"));
                         }
                     }
-                    namePanel.Inlines.Add(run);
+                    nameText.Inlines.Add(run);
                 }
-                checkBox.Content = namePanel;
+                checkBox.Content = nameText;
                 // Handlers are attached after IsChecked is set, so the initial state never
                 // triggers ToggleAddon.
                 checkBox.Checked += AddonCheckBox_Changed;

@@ -10,7 +10,7 @@ namespace CymeLia
         /// Server address used when the caller has no other address to write into the realm files.
         /// </summary>
         public const string DefaultRealmAddress = "logon.realm.example";
-        private const string RealmlistContent = "SET realmlist \"";
+        private const string RealmlistPrefix = "SET realmlist \"";
 
         /// <summary>
         /// 检测魔兽世界安装目录（启动器位于魔兽世界目录下，直接查找 WoW.exe）
@@ -86,7 +86,7 @@ namespace CymeLia
         {
             // Builds a single line such as SET realmlist "logon.realm.example"; the address is not
             // escaped, so a quote in it ends the value early.
-            string content = RealmlistContent + serverAddress + "\"";
+            string content = RealmlistPrefix + serverAddress + "\"";
             File.WriteAllText(filePath, content);
         }
 
