@@ -4,7 +4,7 @@ namespace CymeLia
 {
     public static class Logger
     {
-        private static readonly string LogPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "launcher.log");
+        private static readonly string LogPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "launcher.log");
         private static readonly object _lock = new();
         /// <summary>
         /// 5 MiB, i.e. 5,242,880 bytes.

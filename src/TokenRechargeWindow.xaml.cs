@@ -18,7 +18,7 @@ namespace CymeLia
         private System.Windows.Threading.DispatcherTimer? _orderStatusTimer;
         private string? _currentOrderNo;
 
-        private void Package_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void Package_MouseDown(object sender, MouseButtonEventArgs e)
         {
             // Tag holds the position in _packages that LoadPackages gave this button, so the
             // buttons and _packages must be built from the same list in the same order. This runs
@@ -162,15 +162,15 @@ namespace CymeLia
                             Tag = index
                         };
 
-                        var stackPanel = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+                        var stackPanel = new StackPanel { Orientation = Orientation.Horizontal };
 
                         var nameText = new TextBlock
                         {
                             Text = package.Name,
                             FontSize = 13,
                             FontWeight = FontWeights.Bold,
-                            Foreground = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#FFFFD700")),
-                            FontFamily = new System.Windows.Media.FontFamily("Times New Roman"),
+                            Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FFFFD700")),
+                            FontFamily = new FontFamily("Times New Roman"),
                             VerticalAlignment = VerticalAlignment.Center
                         };
                         stackPanel.Children.Add(nameText);
@@ -179,8 +179,8 @@ namespace CymeLia
                         {
                             Text = $" ¥{package.Price:F0}",
                             FontSize = 11,
-                            Foreground = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#FF8B7355")),
-                            FontFamily = new System.Windows.Media.FontFamily("Times New Roman"),
+                            Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FF8B7355")),
+                            FontFamily = new FontFamily("Times New Roman"),
                             VerticalAlignment = VerticalAlignment.Center
                         };
                         stackPanel.Children.Add(priceText);
@@ -191,8 +191,8 @@ namespace CymeLia
                             {
                                 Text = $" +{package.BonusTokens}",
                                 FontSize = 11,
-                                Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.LimeGreen),
-                                FontFamily = new System.Windows.Media.FontFamily("Times New Roman"),
+                                Foreground = new SolidColorBrush(Colors.LimeGreen),
+                                FontFamily = new FontFamily("Times New Roman"),
                                 VerticalAlignment = VerticalAlignment.Center
                             };
                             stackPanel.Children.Add(bonusText);
@@ -230,7 +230,7 @@ namespace CymeLia
             if (!_selectedPackageId.HasValue)
             {
                 StatusText.Text = "请选择充电套餐";
-                StatusText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Red);
+                StatusText.Foreground = new SolidColorBrush(Colors.Red);
                 return;
             }
 
@@ -239,7 +239,7 @@ namespace CymeLia
             if (string.IsNullOrEmpty(character))
             {
                 StatusText.Text = "请选择角色";
-                StatusText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Red);
+                StatusText.Foreground = new SolidColorBrush(Colors.Red);
                 return;
             }
 
@@ -247,7 +247,7 @@ namespace CymeLia
             // create two orders.
             RechargeButton.IsEnabled = false;
             StatusText.Text = "正在验证角色...";
-            StatusText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Gray);
+            StatusText.Foreground = new SolidColorBrush(Colors.Gray);
 
             try
             {
@@ -258,7 +258,7 @@ namespace CymeLia
                 if (characterExists == false)
                 {
                     StatusText.Text = "服务器上不存在这个角色";
-                    StatusText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Red);
+                    StatusText.Foreground = new SolidColorBrush(Colors.Red);
                     RechargeButton.IsEnabled = true;
                     return;
                 }
@@ -269,7 +269,7 @@ namespace CymeLia
                 if (packages == null || packages.Count == 0)
                 {
                     StatusText.Text = "支付功能暂未开放，请联系管理员";
-                    StatusText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Red);
+                    StatusText.Foreground = new SolidColorBrush(Colors.Red);
                     RechargeButton.IsEnabled = true;
                     return;
                 }
@@ -288,7 +288,7 @@ namespace CymeLia
                     {
                         // UseShellExecute is needed so that the URL opens in the default browser
                         // instead of being run as a program.
-                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(orderResult.PaymentUrl)
+                        Process.Start(new ProcessStartInfo(orderResult.PaymentUrl)
                         {
                             UseShellExecute = true
                         });
@@ -296,13 +296,13 @@ namespace CymeLia
                     catch (Exception browserEx)
                     {
                         StatusText.Text = $"无法打开浏览器: {browserEx.Message}";
-                        StatusText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Red);
+                        StatusText.Foreground = new SolidColorBrush(Colors.Red);
                         RechargeButton.IsEnabled = true;
                         return;
                     }
 
                     StatusText.Text = "订单已创建，请在浏览器中完成支付";
-                    StatusText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Green);
+                    StatusText.Foreground = new SolidColorBrush(Colors.Green);
 
                     // While waiting, the recharge button is hidden. Only a paid result or
                     // cancelling brings it back.
@@ -315,7 +315,7 @@ namespace CymeLia
                 else
                 {
                     StatusText.Text = errorMessage ?? "创建订单失败，支付功能可能未配置";
-                    StatusText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Red);
+                    StatusText.Foreground = new SolidColorBrush(Colors.Red);
                     RechargeButton.IsEnabled = true;
                     Logger.Warning($"创建订单失败: {errorMessage}");
                 }
@@ -323,7 +323,7 @@ namespace CymeLia
             catch (Exception ex)
             {
                 StatusText.Text = $"创建订单失败: {ex.Message}";
-                StatusText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Red);
+                StatusText.Foreground = new SolidColorBrush(Colors.Red);
                 RechargeButton.IsEnabled = true;
                 Logger.Error($"创建订单异常: {ex.Message}");
             }
@@ -357,7 +357,7 @@ namespace CymeLia
                         RechargeButton.Visibility = Visibility.Visible;
                         RechargeButton.IsEnabled = true;
                         StatusText.Text = "支付成功！电量已充入角色账户";
-                        StatusText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Green);
+                        StatusText.Foreground = new SolidColorBrush(Colors.Green);
                         Logger.Info($"支付成功: {_currentOrderNo}");
                         // The order number is cleared only after it is logged.
                         _currentOrderNo = null;
@@ -379,7 +379,7 @@ namespace CymeLia
             RechargeButton.Visibility = Visibility.Visible;
             RechargeButton.IsEnabled = true;
             StatusText.Text = "已取消支付";
-            StatusText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Gray);
+            StatusText.Foreground = new SolidColorBrush(Colors.Gray);
         }
 
         private void Window_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -407,7 +407,7 @@ namespace CymeLia
                         break;
                     }
 
-                    currentElement = System.Windows.Media.VisualTreeHelper.GetParent(currentElement);
+                    currentElement = VisualTreeHelper.GetParent(currentElement);
                 }
 
                 if (!isInteractiveElement)
